@@ -159,11 +159,11 @@ namespace ZenvaRex.src
             int socksPort = protocol.Equals(CommonPref.SSNG) ? pref.socksPortTestSs : pref.socksPortTest;
             foreach (string address in addresses)
             {
-                ShadowSocksServer server = lastServers?.servers.Find(s => s.address == address);
                 if (!enableSpeedTesting)
                 {
                     break;
                 }
+                ShadowSocksServer server = lastServers?.servers.Find(s => s.address == address);
                 if (server == null)
                 {
                     continue;
