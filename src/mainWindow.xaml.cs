@@ -894,10 +894,18 @@ namespace ZenvaRex
                 var succ = false;
                 for (int i = 0; i < 4; i++)
                 {
-                    Ping pingSender = new Ping();
+                    using Ping pingSender = new Ping();
                     PingOptions options = new PingOptions();
                     options.DontFragment = false;
-                    PingReply reply = await pingSender.SendPingAsync(server.address, 1500);
+                    PingReply reply;
+                    try
+                    {
+                        reply = await pingSender.SendPingAsync(server.address, 1500);
+                    }
+                    catch (PingException)
+                    {
+                        continue;
+                    }
                     if (reply.Status == IPStatus.Success)
                     {
                         succ = true;
