@@ -169,7 +169,7 @@ namespace ZenvaRex.src
                     continue;
                 }
                 RenvefenConnCfg cc = await MainWindow.main.ConnectServer(server, true, protocol);
-                if (cc.code != 0)
+                if (cc == null || cc.code != 0)
                 {
                     continue;
                 }

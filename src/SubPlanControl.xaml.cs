@@ -27,6 +27,10 @@ namespace ZenvaRex
         {
             var user = await CouchDB.GetUser();
             BuyRes r = await HttpService.BuyPlan(user, plan);
+            if (r == null)
+            {
+                return;
+            }
             WindowBuyWeb w = new WindowBuyWeb();
             w.Show();
             w.LoadBuy(r);

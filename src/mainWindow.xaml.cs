@@ -454,7 +454,7 @@ namespace ZenvaRex
             }
             form.newPass = UtilAio.Base64Encode(form.newPass);
             AioResult res = await HttpService.ChangePass(form);
-            if (res.isSuccess())
+            if (res != null && res.isSuccess())
             {
                 SendMsgPrompt("密码修改成功");
                 CommonPref pref = await CouchDB.GetPref();
@@ -466,7 +466,7 @@ namespace ZenvaRex
         public async Task SendResetPass(WebForm form)
         {
             AioResult res = await HttpService.SendResetPass(form);
-            if (res.isSuccess())
+            if (res != null && res.isSuccess())
             {
                 SendMsgPrompt("发送重置邮件成功");
             }
@@ -950,6 +950,10 @@ namespace ZenvaRex
             bool isSs = protocol.Equals(CommonPref.SSNG);
             bool isRenvefen = protocol.Equals(CommonPref.RENVEFEN);
             RenvefenConnCfg cc = await HttpService.connRenvefen(pref.user, server.address, forBench, protocol);
+            if (cc == null)
+            {
+                return cc;
+            }
             if (cc.code != 0)
             {
                 SendMsgPrompt(cc.desc);
