@@ -97,7 +97,7 @@ namespace ZenvaRex
             int c = 0;
             while (c < 90)
             {
-                wvLabel.Text = $"首次运行\n请等待运行环境安装完成\n倒计时{60 - c}秒\n如果安装失败,请以管理员方式运行";
+                wvLabel.Text = $"首次运行\n请等待运行环境安装完成\n倒计时{90 - c}秒\n如果安装失败,请以管理员方式运行";
                 await UtilAio.Sleep(1000);
                 c++;
                 if (isWebViewInstalled())
@@ -663,8 +663,8 @@ namespace ZenvaRex
         public async Task StartLogin(WebForm form)
         {
             User user = new User();
-            user.userName = form.userName;
-            user.userPass = UtilAio.Base64Encode(form.password);
+            user.userName = form.userName.Trim();
+            user.userPass = UtilAio.Base64Encode(form.password.Trim());
             AioResult res = await HttpService.login(user);
             Logger.log.Info("login res " + UtilAio.toJson(res));
             if (res != null && res.isSuccess())
@@ -1013,6 +1013,12 @@ namespace ZenvaRex
                 proSocks = new ProcessData(0,
                     protocol, forBench,
                     CommonPref.CLIENT_SSNG, socksPort, serverName, new int[] { socksPort });
+            }
+            else
+            {
+                proSocks = new ProcessData(0,
+                    protocol, forBench,
+                    "sslocal", pref.socksPort, serverName, new int[] { pref.socksPort });
             }
             await KillClientByPorts(proSocks);
             Logger.Debug("ConnectServer start");
