@@ -11,7 +11,7 @@ namespace ZenvaRex.src
     public static class HttpService
     {
         // the root server's base address
-        public static string S;
+        public static string rootUrl;
         public static bool speedTesting;
         public static bool enableSpeedTesting;
 
@@ -21,7 +21,7 @@ namespace ZenvaRex.src
 
         public static Task Init()
         {
-            S = MainCfg.Main.profile.rootUrl;
+            rootUrl = MainCfg.Main.profile.rootUrl;
             MainWindow.main.WebLoadPortal();
             return Task.CompletedTask;
         }
@@ -56,7 +56,7 @@ namespace ZenvaRex.src
             try
             {
                 var body = new StringContent(UtilAio.toJson(req), Encoding.UTF8, "application/json");
-                HttpResponseMessage resp = await client.PostAsync(S + path, body);
+                HttpResponseMessage resp = await client.PostAsync(rootUrl + path, body);
                 return UtilAio.FromJson<T>(await resp.Content.ReadAsStringAsync());
             }
             catch (Exception e) when (e is HttpRequestException || e is TaskCanceledException)

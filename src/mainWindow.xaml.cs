@@ -686,7 +686,7 @@ namespace ZenvaRex
         public async Task LoadWeb()
         {
             PlatformCfg platformCfg = new PlatformCfg();
-            platformCfg.rootUrl = HttpService.S;
+            platformCfg.rootUrl = HttpService.rootUrl;
             SendPlatformCfg(platformCfg);
             LoadPref();
             RefreshServers();
@@ -968,7 +968,7 @@ namespace ZenvaRex
 
             ConnExtraToQuicServer extra = new ConnExtraToQuicServer();
             extra.conn_ts = cc.connTs;
-            extra.root_server = HttpService.S;
+            extra.root_server = HttpService.rootUrl;
             extra.node_addr = server.address;
             foreach (RenvefenConnCfgServerTuple tuple in cc.serverTuples)
             {

@@ -7,7 +7,7 @@ using RootServer = stub::ZenvaRex.Stubs.RootServer;
 
 namespace ZenvaRex.Tests
 {
-    // the stand-in root server on a free loopback port, with HttpService.S pointed at it
+    // the stand-in root server on a free loopback port, with HttpService.rootUrl pointed at it
     public class StandInServer : IDisposable
     {
         public readonly RootServer server;
@@ -20,7 +20,7 @@ namespace ZenvaRex.Tests
             probe.Stop();
             server = new RootServer("127.0.0.1", port);
             server.Start();
-            HttpService.S = server.baseUrl;
+            HttpService.rootUrl = server.baseUrl;
         }
 
         public void Dispose()
@@ -65,15 +65,15 @@ namespace ZenvaRex.Tests
         [Fact]
         public async Task UnreachableServerGivesNull()
         {
-            string s = HttpService.S;
-            HttpService.S = "http://127.0.0.1:1";
+            string s = HttpService.rootUrl;
+            HttpService.rootUrl = "http://127.0.0.1:1";
             try
             {
                 Assert.Null(await HttpService.login(new User()));
             }
             finally
             {
-                HttpService.S = s;
+                HttpService.rootUrl = s;
             }
         }
 
@@ -126,7 +126,7 @@ namespace ZenvaRex.Tests
             RenvefenConnCfg cc = await HttpService.connRenvefen(user, address, true, CommonPref.RENVEFEN);
             Assert.Equal(0, cc.code);
             Assert.NotEmpty(cc.serverTuples);
-            Assert.StartsWith(HttpService.S, cc.downloadTestHostname);
+            Assert.StartsWith(HttpService.rootUrl, cc.downloadTestHostname);
             RenvefenUserSub sub = Assert.Single((await HttpService.RefreshUserSubs()).subs);
             Assert.Equal(order.durationBandwidth, sub.durationBandwidth);
             Assert.True(sub.endTs > UtilAio.GetCurrentTs());

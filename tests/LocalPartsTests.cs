@@ -1,7 +1,7 @@
 using ZenvaRex;
 using ZenvaRex.src;
 
-// the tests share ./data and HttpService.S
+// the tests share ./data and HttpService.rootUrl
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ZenvaRex.Tests
