@@ -132,12 +132,12 @@ namespace ZenvaRex.src
             return Post<BuyRes>("/buy/upgradeSub", new ApiReq { user = user, sub = sub, payload = payload });
         }
 
-        public static Task<PayloadRenvefen> NewSubFroShow(User user, PayloadRenvefen payload)
+        public static Task<PayloadRenvefen> NewSubForShow(User user, PayloadRenvefen payload)
         {
             return Post<PayloadRenvefen>("/show/newSub", new ApiReq { user = user, payload = payload });
         }
 
-        public static Task<PayloadRenvefen> UpgradeSubFroShow(User user, RenvefenUserSub sub, PayloadRenvefen payload)
+        public static Task<PayloadRenvefen> UpgradeSubForShow(User user, RenvefenUserSub sub, PayloadRenvefen payload)
         {
             return Post<PayloadRenvefen>("/show/upgradeSub", new ApiReq { user = user, sub = sub, payload = payload });
         }

@@ -555,7 +555,7 @@ namespace ZenvaRex
             CommonPref pref = await CouchDB.GetPref();
             if (forShow)
             {
-                PayloadRenvefen res = await HttpService.NewSubFroShow(pref.user, payload);
+                PayloadRenvefen res = await HttpService.NewSubForShow(pref.user, payload);
                 if (res != null)
                 {
                     sendToWebJson("newSubCustomPayloadRes", res);
@@ -605,7 +605,7 @@ namespace ZenvaRex
             CommonPref pref = await CouchDB.GetPref();
             if (forShow)
             {
-                PayloadRenvefen res = await HttpService.UpgradeSubFroShow(pref.user, sub, payload);
+                PayloadRenvefen res = await HttpService.UpgradeSubForShow(pref.user, sub, payload);
                 if (res != null)
                 {
                     sendToWebJson("upgradeSubPayloadRes", res);

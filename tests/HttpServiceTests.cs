@@ -139,7 +139,7 @@ namespace ZenvaRex.Tests
             User user = await LoggedIn();
             long gb = 1000L * 1000 * 1000;
             PayloadRenvefen wanted = new PayloadRenvefen { levelNew = 2, durationBandwidth = 50 * gb, bandwidthDurationMs = 30 * UtilAio.TIME_ONE_DAY_MS };
-            PayloadRenvefen shown = await HttpService.NewSubFroShow(user, wanted);
+            PayloadRenvefen shown = await HttpService.NewSubForShow(user, wanted);
             Assert.Equal(2, shown.levelNew);
             Assert.Equal(30 * UtilAio.TIME_ONE_DAY_MS, shown.timeToExtendMs);
             Assert.True(shown.price > 0);
@@ -149,12 +149,12 @@ namespace ZenvaRex.Tests
             RenvefenUserSub sub = (await HttpService.RefreshUserSubs()).subs[0];
 
             PayloadRenvefen more = new PayloadRenvefen { levelNew = 1, bandwidthToExtend = 10 * gb, extendToTimeTs = sub.endTs + UtilAio.TIME_ONE_DAY_MS };
-            PayloadRenvefen upgrade = await HttpService.UpgradeSubFroShow(user, sub, more);
+            PayloadRenvefen upgrade = await HttpService.UpgradeSubForShow(user, sub, more);
             Assert.Equal(2, upgrade.levelNew);
             Assert.Equal(UtilAio.TIME_ONE_DAY_MS, upgrade.timeToExtendMs);
             Assert.Equal(10 * gb, upgrade.bandwidthToExtend);
             Assert.True(upgrade.price > 0);
-            Assert.Null(await HttpService.UpgradeSubFroShow(user, new RenvefenUserSub { id = "none" }, more));
+            Assert.Null(await HttpService.UpgradeSubForShow(user, new RenvefenUserSub { id = "none" }, more));
         }
     }
 }
