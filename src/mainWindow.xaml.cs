@@ -418,11 +418,6 @@ namespace ZenvaRex
                 SendMsgPromptError("请先连接服务器");
                 return;
             }
-            string postfix = "";
-            if (data != null && !string.IsNullOrWhiteSpace(data.serverName))
-            {
-                postfix = "-" + data.serverName;
-            }
             ProxyWeb webProxy = new ProxyWeb(data.socksPort, pref.homePageUrl);
             webProxy.Title = "代理测试";
             UtilAio.ResizeWindow(webProxy, 1920, 900);
@@ -836,7 +831,7 @@ namespace ZenvaRex
             foreach (var pairPidAndName in pidsToKill)
             {
                 int pid = pairPidAndName.Key;
-                string exenName = pairPidAndName.Value;
+                string exeName = pairPidAndName.Value;
                 try
                 {
                     Process processToKill = System.Diagnostics.Process.GetProcessById(pid);
@@ -844,7 +839,7 @@ namespace ZenvaRex
                     {
                         continue;
                     }
-                    if (!processToKill.ProcessName.Contains(exenName))
+                    if (!processToKill.ProcessName.Contains(exeName))
                     {
                         continue;
                     }
@@ -895,8 +890,6 @@ namespace ZenvaRex
                 for (int i = 0; i < 4; i++)
                 {
                     using Ping pingSender = new Ping();
-                    PingOptions options = new PingOptions();
-                    options.DontFragment = false;
                     PingReply reply;
                     try
                     {
